@@ -2,7 +2,7 @@ using System;
 
 // This is the main DLL file.
 
-namespace SSPConnectorLib
+namespace SSPConnectorManagerLib
 {
     public static class c_UtilLib
     {
@@ -22,7 +22,7 @@ namespace SSPConnectorLib
 
     }
 
-    public static class c_SSPConnectorLib
+    public static class c_SSPConnectorManagerLib
     {
         public enum LOG_LEVEL
         {
@@ -36,6 +36,15 @@ namespace SSPConnectorLib
         public static readonly System.String MainFormProperty;
 
         public static System.Boolean IsLoaded
+        {
+            [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
+            get
+            {
+                return true;
+            }
+        }
+
+        public static System.Boolean IsLoaded2
         {
             [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
             get

@@ -257,7 +257,7 @@ namespace Obvimex.AnalogSensorTerminal
             {
                 // ペアリング済みSSPの数だけポート情報の辞書を生成する
                 Dictionary<DataType, PortInfo> portInfo = new Dictionary<DataType, PortInfo>();
-                for (DataType datatype = DataType.RawData; datatype < DataType.Max; datatype++)
+                for (DataType datatype = DataType.RawData; datatype < DataType.DataTypeDim; datatype++)
                 {
                     portInfo[datatype] = new PortInfo(datatype);
                     // StoreFileThreadで記録エラーが発生した際のイベントをClient内イベントの発火と紐づける
@@ -294,6 +294,8 @@ namespace Obvimex.AnalogSensorTerminal
             }
 
             configModel.ReadConfiglFile(configXmlFilePath);
+            saveFlgList.Clear();
+            connected.Clear();
 
             foreach (Dictionary<DataType, LibSspLegacyClientConfigModel.ConfigElement> dict in configModel.Config)
             {

@@ -99,6 +99,7 @@ namespace Obvimex.AnalogSensorTerminal.Model.Config
         /// <param Name="configXmlFilePath">Configuration file path</param>
         public void ReadConfiglFile(string configXmlFilePath)
         {
+            Clear();
             XPathDocument doc = new XPathDocument(configXmlFilePath);
             XPathNavigator nav = doc.CreateNavigator();
             XPathNavigator sspInfo = nav.SelectSingleNode("descendant::libSspLegacyClient");
@@ -413,6 +414,8 @@ namespace Obvimex.AnalogSensorTerminal.Model.Config
         public void Clear()
         {
             this.configDict.Clear();
+            this.ssplist.Clear();
+            this.portlist.Clear();
         }
 
         /// <summary>
