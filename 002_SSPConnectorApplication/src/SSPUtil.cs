@@ -42,8 +42,8 @@ namespace SSPConnectorUtil
                 ShowInTaskbar = false;
             }
             listSSP.Columns.Add("SSP");
-            listSSP.Columns.Add("Control");
-            listSSP.Columns.Add("RawData");
+            listSSP.Columns.Add("Control", 80);
+            listSSP.Columns.Add("RawData", 80);
             listSSP.Columns.Add("Samples");
             buttonCapture.Click += buttonCapture_Click;
             Controls.Add(listSSP);

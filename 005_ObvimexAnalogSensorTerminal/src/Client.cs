@@ -504,6 +504,11 @@ namespace Obvimex.AnalogSensorTerminal
 
                 return;
             }
+            catch (ObjectDisposedException)
+            {
+                // Stopで閉じた受付ソケットの待ち受けが、次のStartの後に終わった
+                return;
+            }
 
             if (c == null) return;
 

@@ -129,6 +129,7 @@ namespace SSPConnector.Tests
                 }
                 Assert.Equal("STRG\nOTRG\n", Encoding.ASCII.GetString(received));
             }
+            WaitFor("ControlConnect False 0");
         }
 
         [Fact]
@@ -141,6 +142,7 @@ namespace SSPConnector.Tests
             {
                 WaitFor("FileIoException RawData");
             }
+            WaitFor("RawDataConnect False 0");
         }
 
         [Fact]
