@@ -69,7 +69,7 @@ namespace SSPConnector.Tests
         }
 
         [Fact]
-        public void Connection_and_capture_bring_raw_data_without_time_tags()
+        public void Connection_capture_and_End_bring_raw_data_without_time_tags_and_ControlConnect_false()
         {
             StartServer();
             client.Start(WriteConfig("<libSspClient>" + Server() + "</libSspClient>"));
@@ -82,6 +82,10 @@ namespace SSPConnector.Tests
 
             Assert.True(client.CaptureControl(false, 0));
             WaitFor("RawDataConnect False 0");
+
+            client.End();
+            WaitFor("ControlConnect False 0");
+            Assert.False(client.CaptureControl(true, 0));
         }
 
         [Fact]
