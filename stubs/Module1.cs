@@ -22,7 +22,6 @@ namespace SSPConnectorManagerLib
         //SSPごとの内部バッファの8chデータ数
         private static readonly ConcurrentDictionary<int, int> num8DataOfSSP = new ConcurrentDictionary<int, int>();
         private static int num8DataAtOnce;
-        private static Action rawDataReceivedCallback;
 
         public static void SetConnectorFlagged(SspConnectorState connector, bool isOn, int SSPIndex)
         {
@@ -46,7 +45,6 @@ namespace SSPConnectorManagerLib
 
         public static void setRawDataReceivedCallback(Action callback, int num8DataAtOnce)
         {
-            rawDataReceivedCallback = callback;
             Module1.num8DataAtOnce = num8DataAtOnce;
         }
 
