@@ -148,7 +148,7 @@ namespace Obvimex.RawDataReceiveClient
                 if (task.Exception != null)
                 {
                     logger.Warn(task.Exception.InnerException.Message);
-                    WebSocketExceptionReceived(task.Exception.InnerException.Message);
+                    WebSocketExceptionReceived?.Invoke(task.Exception.InnerException.Message);
                 }
             };
         }

@@ -102,14 +102,17 @@ namespace Obvimex.RawDataReceiveClient
 		//切断時に破棄せずデバイスから送られてきたキャプチャ終了処理を実施
 		public void EnQueueStopReceivingCommand()
 		{
-			//スレッド停止要求
-			if (State != OperationState.Run)
+			lock (_stateLock)
 			{
-				return;
-			}
+				//スレッド停止要求
+				if (State != OperationState.Run)
+				{
+					return;
+				}
 
-			//キャプチャ終了電文を処理キューに追加
-			packetQueue.Add(StopReceiving);
+				//キャプチャ終了電文を処理キューに追加
+				packetQueue.Add(StopReceiving);
+			}
 		}
 
 		public void Dispose()
@@ -120,13 +123,17 @@ namespace Obvimex.RawDataReceiveClient
 
 		public void Enqueue(Byte[] packetData)
 		{
-			// Stopされている場合はDoNothing
-			if (State != OperationState.Run)
+			// 確認と追加の間にStopがキューを破棄しないようロックする
+			lock (_stateLock)
 			{
-				return;
-			}
+				// Stopされている場合はDoNothing
+				if (State != OperationState.Run)
+				{
+					return;
+				}
 
-			packetQueue.Add(packetData);
+				packetQueue.Add(packetData);
+			}
 		}
 
 		private void PacketDataProc()

@@ -145,7 +145,8 @@ namespace Obvimex.RawDataReceiveClient
                         Client.Logger.Info($"{config.HostName},Connecting");
                     }
 
-                    await Task.Delay(config.ReconnectInterval);
+                    // Stopされたら待ちを打ち切り、再接続しない
+                    await Task.Delay(config.ReconnectInterval, cancelToken);
 
                     if ((DateTime.Now - startedDateTime) < config.ReconnectTimeout)
                     {

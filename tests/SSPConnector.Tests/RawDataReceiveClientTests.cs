@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Obvimex.RawDataReceiveClient;
 using Xunit;
 using static SSPConnector.Tests.TestSupport;
@@ -110,6 +111,17 @@ namespace SSPConnector.Tests
             WaitFor("ControlConnect False 0");
             WaitFor("WebSocketException SSP1 : WebSocket reconnection timeout.");
             Assert.True(lost.ElapsedMilliseconds >= 2000);
+        }
+
+        [Fact]
+        public void Stop_while_waiting_to_reconnect_ends_the_retries()
+        {
+            client.Start(WriteConfig("<libSspClient>" + Server("ReconnectTimeout=30") + "</libSspClient>"));
+            Thread.Sleep(500);
+            client.Stop();
+            StartServer();
+            Thread.Sleep(2500);
+            Assert.DoesNotContain("ControlConnect True 0", events);
         }
 
         [Theory]
