@@ -163,7 +163,8 @@ namespace Obvimex.AnalogSensorTerminal
                 if (isDisposed) return;
                 isDisposed = true;
 
-                if (socket == null) return;
+                // ファイナライザからは、先に終了処理されたかもしれないソケットに触れない
+                if (!disposing || socket == null) return;
                 try
                 {
                     socket.Shutdown(SocketShutdown.Both);
@@ -343,7 +344,23 @@ namespace Obvimex.AnalogSensorTerminal
 
                     EndPoint bindPoint = new IPEndPoint(IPAddress.Any, receiveSet.portNo);
 
-                    p.receptSocket.Bind(bindPoint);
+                    try
+                    {
+                        p.receptSocket.Bind(bindPoint);
+                    }
+                    catch (SocketException)
+                    {
+                        // このStartで開いた受付ソケットを閉じてから例外を返す
+                        this.portDict.ForEach(s =>
+                        {
+                            foreach (PortInfo portInfo in s.Values)
+                            {
+                                portInfo.receptSocket?.Close();
+                                portInfo.receptSocket = null;
+                            }
+                        });
+                        throw;
+                    }
                     p.receptSocket.Listen(100);
 
                     // クライアント接続の受付を開始
@@ -457,6 +474,7 @@ namespace Obvimex.AnalogSensorTerminal
                 // 切断処理
                 DisConnectedTerminal(t, idx);
                 logger.Warn(",Command send failed.");
+                return false;
             }
 
             return true;
@@ -489,6 +507,9 @@ namespace Obvimex.AnalogSensorTerminal
                 // クライアントの待受を終了し、ソケットを生成し接続する
                 c = p.receptSocket.EndAccept(ar);
 
+                // 受信開始より前にクライアント接続を辞書で管理する
+                p.terminals[c] = t;
+
                 IPEndPoint ipep = (IPEndPoint)c.LocalEndPoint;
                 idx = SearchIdx(ipep.Port);
 
@@ -511,9 +532,6 @@ namespace Obvimex.AnalogSensorTerminal
             }
 
             if (c == null) return;
-
-            // クライアント接続を辞書で管理
-            p.terminals[c] = t;
         }// private void AcceptCallback(IAsyncResult ar)
 
         /// <summary>
@@ -767,6 +785,9 @@ namespace Obvimex.AnalogSensorTerminal
 
             // 切断処理のエラーが起きても確実に呼ばれるように
             PostConnecStatetToApp(terminal.dataType, idx);
+
+            // Stopが受付ソケットとSSPリストを片付けた後は、待ち受けを再開しない
+            if (state != AstThreadState.Run) return;
 
             // クライアントの待ち受けを開始する
             this.portDict[idx][terminal.dataType].receptSocket.BeginAccept(new AsyncCallback(AcceptCallback), this.portDict[idx][terminal.dataType]);

@@ -170,8 +170,8 @@ namespace Obvimex.AnalogSensorTerminal
 
         public StoreFileThread()
         {
-            // Directories given as relative paths are created under the folder of the entry
-            // assembly.
+            // Directories given as relative paths are created, and their files opened, under the
+            // folder of the entry assembly.
             string exePath = Assembly.GetEntryAssembly().Location;
             exeDirPath = Path.GetDirectoryName(exePath);
             this.State = AstThreadState.Stop;
@@ -246,7 +246,8 @@ namespace Obvimex.AnalogSensorTerminal
                 Directory.SetCurrentDirectory(saveCurDir);
 
                 // Example: with TextDirPath "out" and the first raw-data file, TextFileOpen builds
-                // "out\" followed by the 14-digit timestamp, then "-1.csv".
+                // "out\" followed by the 14-digit timestamp, then "-1.csv", under the executable's
+                // folder.
                 this.startTimeStr = @"\" + DateTime.Now.ToString("yyyyMMddHHmmss");
                 this.textFileCount = 1;
                 this.binFileCount = 1;
@@ -288,13 +289,13 @@ namespace Obvimex.AnalogSensorTerminal
             // Store remain data
             object[] arrayTemp = writeFileQueue.ToArray();
             string commandEnd;
-            // String items, among them the end command, are passed over. Every other item still
-            // queued is written here on the caller's thread, so data queued before Stop is not
-            // lost.
+            // Only the end command is passed over. Every other item still queued, control strings
+            // among them, is written here on the caller's thread, so data queued before Stop is
+            // not lost.
             foreach (var item in arrayTemp)
             {
                 commandEnd = item as string;
-                if (commandEnd != null)
+                if (commandEnd == CommandEnd)
                 {
                     continue;
                 }
@@ -343,14 +344,18 @@ namespace Obvimex.AnalogSensorTerminal
                 return;
             }
 
-            // Stop mode
-            if (this.State != AstThreadState.Run)
+            // Stop cannot set its state between the check and the Add
+            lock (_stateLock)
             {
-                return;
-            }
+                // Stop mode
+                if (this.State != AstThreadState.Run)
+                {
+                    return;
+                }
 
-            // Put item to the queue
-            writeFileQueue.Add(data);
+                // Put item to the queue
+                writeFileQueue.Add(data);
+            }
         }
 
         /// <summary>
@@ -370,12 +375,12 @@ namespace Obvimex.AnalogSensorTerminal
                     fileNameTemp = fileNameTemp + "-" + this.textFileCount;
                     // Raw data goes to "<dir>\<timestamp>-<n>.csv". Control messages go to
                     // "<dir>\<timestamp>CONF-<n>.txt".
-                    txtFilePath = this.TextDirPath + fileNameTemp + ".csv";
+                    txtFilePath = Path.Combine(this.exeDirPath, this.TextDirPath + fileNameTemp + ".csv");
                     break;
                 case DataType.Control:
                     fileNameTemp = fileNameTemp + "CONF-" + this.textFileCount;
                     fileNameTemp = fileNameTemp + ".txt";
-                    txtFilePath = this.TextDirPath + fileNameTemp;
+                    txtFilePath = Path.Combine(this.exeDirPath, this.TextDirPath + fileNameTemp);
                     break;
                 default:
                     // Other data types get no text file, so txtWriter stays null and every text
@@ -444,7 +449,7 @@ namespace Obvimex.AnalogSensorTerminal
             {
                 case DataType.RawData:
                     fileNameTemp = fileNameTemp + "-" + this.binFileCount;
-                    binFilePath = this.BinDirPath + fileNameTemp + ".bin";
+                    binFilePath = Path.Combine(this.exeDirPath, this.BinDirPath + fileNameTemp + ".bin");
                     break;
                 default:
                     break;
@@ -457,9 +462,9 @@ namespace Obvimex.AnalogSensorTerminal
 
             try
             {
-                // File.OpenWrite opens an existing file or creates a new one; a failure leaves
-                // binWriter null and sets the binary error flag.
-                binWriter = new BinaryWriter(File.OpenWrite(binFilePath));
+                // File.Create overwrites an existing file of the same name, as the text file does; a
+                // failure leaves binWriter null and sets the binary error flag.
+                binWriter = new BinaryWriter(File.Create(binFilePath));
             }
             catch (System.SystemException ex)
             {
@@ -749,6 +754,8 @@ namespace Obvimex.AnalogSensorTerminal
             // Set flag IoError
             IoErrDetectedTextFile = true;
 
+            logUser.Error(",Csv file write failed.");
+
             if (this.FileIoExceptionReceived == null)
             {
                 return;
@@ -761,8 +768,6 @@ namespace Obvimex.AnalogSensorTerminal
             {
                 handler.BeginInvoke(this.DataType, txtFilePath, ex, null, null);
             }
-
-            logUser.Error(",Csv file write failed.");
         }
 
         /// <summary>
@@ -777,6 +782,8 @@ namespace Obvimex.AnalogSensorTerminal
             // Set flag IoError
             IoErrDetectedBinFile = true;
 
+            logUser.Error(",Bin file write failed.");
+
             if (this.FileIoExceptionReceived == null)
             {
                 return;
@@ -786,8 +793,6 @@ namespace Obvimex.AnalogSensorTerminal
             {
                 handler.BeginInvoke(this.DataType, binFilePath, ex, null, null);
             }
-
-            logUser.Error(",Bin file write failed.");
         }
     }
 }

@@ -2,7 +2,9 @@ using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Linq;
+using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using Obvimex.AnalogSensorTerminal;
 using Obvimex.AnalogSensorTerminal.Exception;
@@ -100,9 +102,10 @@ namespace SSPConnector.Tests
         }
 
         [Fact]
-        public void Control_text_is_received_and_saved_to_the_CONF_file()
+        public void Control_text_is_received_and_saved_to_the_CONF_file_in_a_folder_relative_to_the_program()
         {
-            client.Start(WriteConfig());
+            var conf = Path.GetFileName(dir);
+            client.Start(WriteConfig("<libSspLegacyClient><SSP Name=\"SSP1\"><Port Type=\"Control\" No=\"{ctrl}\"><TextFileOutput MaxLine=\"100\" DirPath=\"" + conf + "\" /></Port></SSP></libSspLegacyClient>"));
             using (var control = new TcpClient("127.0.0.1", controlPort))
             {
                 control.GetStream().Write(Encoding.ASCII.GetBytes("READY"), 0, 5);
@@ -110,7 +113,28 @@ namespace SSPConnector.Tests
             }
             WaitFor("ControlConnect False 0");
             client.Stop();
-            Assert.Equal(new[] { "READY" }, Read("conf", "*CONF-1.txt"));
+            // The current directory is not the program's folder
+            var beside = Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), conf);
+            Assert.Equal(new[] { "READY" }, File.ReadAllLines(Directory.GetFiles(beside, "*CONF-1.txt").Single()));
+            Directory.Delete(beside, true);
+        }
+
+        [Fact]
+        public void Stop_writes_the_control_messages_still_queued()
+        {
+            var type = typeof(Client).Assembly.GetType("Obvimex.AnalogSensorTerminal.StoreFileThread");
+            var store = Activator.CreateInstance(type);
+            type.GetProperty("DataType").SetValue(store, DataType.Control);
+            type.GetProperty("TextDirPath").SetValue(store, dir);
+            type.GetProperty("MaxLine").SetValue(store, 1048576u);
+            type.GetMethod("Start").Invoke(store, null);
+            var enqueue = type.GetMethod("Enqueue");
+            for (var i = 0; i < 10000; i++)
+            {
+                enqueue.Invoke(store, new object[] { 0UL, "line " + i });
+            }
+            type.GetMethod("Stop").Invoke(store, null);
+            Assert.Equal(Enumerable.Range(0, 10000).Select(i => "line " + i), File.ReadAllLines(Directory.GetFiles(dir, "*CONF-1.txt").Single()));
         }
 
         [Fact]
@@ -120,8 +144,8 @@ namespace SSPConnector.Tests
             Assert.False(client.CaptureControl(true, 0));
             using (var control = new TcpClient("127.0.0.1", controlPort))
             {
-                // ControlConnect comes just before the terminal is registered
-                WaitUntil(() => client.CaptureControl(true, 0));
+                WaitFor("ControlConnect True 0");
+                Assert.True(client.CaptureControl(true, 0));
                 Assert.True(client.CaptureControl(false, 0));
                 var received = new byte[10];
                 for (var n = 0; n < 10; n += control.GetStream().Read(received, n, 10 - n))
@@ -146,11 +170,27 @@ namespace SSPConnector.Tests
         }
 
         [Fact]
-        public void Start_after_Stop_reads_the_config_anew_and_receives_and_saves_again()
+        public void Start_that_fails_on_a_port_in_use_closes_the_ports_it_opened_so_that_a_retry_works()
         {
             var config = WriteConfig();
+            var busy = new TcpListener(IPAddress.Any, controlPort);
+            busy.Start();
+            Assert.Throws<SocketException>(() => client.Start(config));
+            busy.Stop();
             client.Start(config);
+            using (new TcpClient("127.0.0.1", rawPort))
+            {
+                WaitFor("RawDataConnect True 0");
+            }
+            WaitFor("RawDataConnect False 0");
+        }
+
+        [Fact]
+        public void Start_after_Stop_reads_the_config_anew_and_receives_and_saves_again()
+        {
+            client.Start(WriteConfig("<libSspLegacyClient><SSP Name=\"SSP1\"><Port Type=\"RawData\" No=\"{raw}\" />{C}</SSP></libSspLegacyClient>"));
             client.Stop();
+            var config = WriteConfig();
             Assert.Throws<SocketException>(() => new TcpClient("127.0.0.1", rawPort));
             client.Start(config);
             Assert.Equal(new[] { "SSP1" }, client.GetSspList());

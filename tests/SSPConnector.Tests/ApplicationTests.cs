@@ -49,12 +49,23 @@ namespace SSPConnector.Tests
         }
 
         [Fact]
-        public void Timeout_mode_exits_0_when_a_terminal_connects()
+        public void Timeout_mode_exits_0_when_a_terminal_connects_and_stays_connected()
         {
             var application = Start("mono", "SSPConnectorApplication.2.exe x log4net.config 4000", BinDir);
             WaitForListener(50002);
-            Assert.True(application.WaitForExit(60000));
-            Assert.Equal(0, application.ExitCode);
+            var terminal = StartStub("terminal", 50001, 50002);
+            try
+            {
+                Assert.True(application.WaitForExit(60000));
+                Assert.Equal(0, application.ExitCode);
+            }
+            finally
+            {
+                if (!terminal.HasExited)
+                {
+                    terminal.Kill();
+                }
+            }
         }
 
         [Fact]

@@ -25,7 +25,7 @@ namespace Obvimex.AnalogSensorTerminal.Exception
         /// </summary>
         /// <param name="msg"></param>
         public AstException(string msg, System.Exception inner)
-            : base(msg)
+            : base(msg, inner)
         { }
     }
 
@@ -52,7 +52,7 @@ namespace Obvimex.AnalogSensorTerminal.Exception
         /// </summary>
         /// <param name="msg"></param>
         public AstExceptionInvalidIndex(string msg, System.Exception inner)
-            : base(msg)
+            : base(msg, inner)
         { }
     }
 
@@ -79,7 +79,7 @@ namespace Obvimex.AnalogSensorTerminal.Exception
         /// </summary>
         /// <param name="msg"></param>
         public AstExceptionInvalidRange(string msg, System.Exception inner)
-            : base(msg)
+            : base(msg, inner)
         { }
     }
 
@@ -106,7 +106,7 @@ namespace Obvimex.AnalogSensorTerminal.Exception
         /// </summary>
         /// <param name="msg"></param>
         public AstExceptionInvalidValue(string msg, System.Exception inner)
-            : base(msg)
+            : base(msg, inner)
         { }
     }
 
@@ -133,7 +133,7 @@ namespace Obvimex.AnalogSensorTerminal.Exception
         /// </summary>
         /// <param name="msg"></param>
         public AstExceptionInvalidType(string msg, System.Exception inner)
-            : base(msg)
+            : base(msg, inner)
         { }
     }
 }

@@ -239,7 +239,7 @@ namespace Obvimex.AnalogSensorTerminal.Model.Config
                     {
                         try
                         {
-                            dict[portType].rate = (uint)rate.ValueAsInt;
+                            dict[portType].rate = checked((uint)rate.ValueAsInt);
                         }
                         catch (System.Exception)
                         {
