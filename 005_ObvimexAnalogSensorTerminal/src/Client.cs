@@ -506,6 +506,7 @@ namespace Obvimex.AnalogSensorTerminal
             {
                 // クライアントの待受を終了し、ソケットを生成し接続する
                 c = p.receptSocket.EndAccept(ar);
+                if (c == null) return;
 
                 // 受信開始より前にクライアント接続を辞書で管理する
                 p.terminals[c] = t;
@@ -530,8 +531,6 @@ namespace Obvimex.AnalogSensorTerminal
                 // Stopで閉じた受付ソケットの待ち受けが、次のStartの後に終わった
                 return;
             }
-
-            if (c == null) return;
         }// private void AcceptCallback(IAsyncResult ar)
 
         /// <summary>
