@@ -294,7 +294,7 @@ namespace Obvimex.AnalogSensorTerminal
                 throw new AstException("Start failed.");
             }
 
-            configModel.ReadConfiglFile(configXmlFilePath);
+            configModel.ReadConfigFile(configXmlFilePath);
             saveFlgList.Clear();
             connected.Clear();
 
@@ -651,7 +651,7 @@ namespace Obvimex.AnalogSensorTerminal
         /// <summary>
         /// SSP-Legacyクライアントソフトへ状態を送信する
         /// </summary>
-        private void PostConnecStatetToApp(DataType dataType, int idx)
+        private void PostConnectStateToApp(DataType dataType, int idx)
         {
             switch (dataType)
             {
@@ -688,14 +688,14 @@ namespace Obvimex.AnalogSensorTerminal
         /// <summary>
         /// SSP-Legacyクライアントソフトへ制御データを送信する
         /// </summary>
-        /// <param name="recevestr"></param>
-        private void PostControlDataToApp(string recevestr)
+        /// <param name="receiveString"></param>
+        private void PostControlDataToApp(string receiveString)
         {
             if (ControlDataReceived == null) return;
 
             foreach (ControlDataReceivedHandler d in ControlDataReceived.GetInvocationList())
             {
-                d(recevestr);
+                d(receiveString);
             }
         }
 
@@ -731,7 +731,7 @@ namespace Obvimex.AnalogSensorTerminal
             connected[idx][terminal.dataType] = true;
 
             // 接続完了を通知
-            PostConnecStatetToApp(terminal.dataType, idx);
+            PostConnectStateToApp(terminal.dataType, idx);
 
             // 記録用スレッドを開始する
             this.portDict[idx][terminal.dataType].storeFileThread.Start();
@@ -770,10 +770,10 @@ namespace Obvimex.AnalogSensorTerminal
 
             if (terminal.socket != null)
             {
-                SensorTerminalInfo dummy;
-                bool ret = this.portDict[idx][terminal.dataType].terminals.TryRemove(terminal.socket, out dummy);
+                SensorTerminalInfo removed;
+                bool ret = this.portDict[idx][terminal.dataType].terminals.TryRemove(terminal.socket, out removed);
                 if (ret)
-                    dummy.Dispose();
+                    removed.Dispose();
             }
 
             //全てのソケットを解除した時接続リストを解除する
@@ -783,7 +783,7 @@ namespace Obvimex.AnalogSensorTerminal
             }
 
             // 切断処理のエラーが起きても確実に呼ばれるように
-            PostConnecStatetToApp(terminal.dataType, idx);
+            PostConnectStateToApp(terminal.dataType, idx);
 
             // Stopが受付ソケットとSSPリストを片付けた後は、待ち受けを再開しない
             if (state != AstThreadState.Run) return;

@@ -97,7 +97,7 @@ namespace Obvimex.AnalogSensorTerminal.Model.Config
         /// Configuration file read.
         /// </summary>
         /// <param Name="configXmlFilePath">Configuration file path</param>
-        public void ReadConfiglFile(string configXmlFilePath)
+        public void ReadConfigFile(string configXmlFilePath)
         {
             Clear();
             XPathDocument doc = new XPathDocument(configXmlFilePath);
@@ -183,11 +183,11 @@ namespace Obvimex.AnalogSensorTerminal.Model.Config
 
                     string strPortType = porttype.Value;
                     DataType portType = DataType.None;
-                    uint dflate = 0;
+                    uint defaultRate = 0;
                     if (strPortType == DataType.RawData.ToString())
                     {
                         portType = DataType.RawData;
-                        dflate = 48000;
+                        defaultRate = 48000;
                     }
                     else if (strPortType == DataType.Control.ToString())
                     {
@@ -233,7 +233,7 @@ namespace Obvimex.AnalogSensorTerminal.Model.Config
                     XPathNavigator rate = portIterator.Current.SelectSingleNode("@Rate");
                     if (rate == null)
                     {
-                        dict[portType].rate = dflate;
+                        dict[portType].rate = defaultRate;
                     }
                     else
                     {
@@ -345,10 +345,10 @@ namespace Obvimex.AnalogSensorTerminal.Model.Config
                     outputIteratorChannel = portIterator.Current.Select("Channel");
                     while (outputIteratorChannel.MoveNext())
                     {
-                        XPathNavigator chCh = outputIteratorChannel.Current.SelectSingleNode("@No");
+                        XPathNavigator channelNo = outputIteratorChannel.Current.SelectSingleNode("@No");
                         ushort chNo = 0;
 
-                        if (chCh == null)
+                        if (channelNo == null)
                         {
                             logger.Error("," + porttype.Value + " port child tag " + outputIteratorChannel.Current.Name + " doesn't have No attribute");
                             throw new AstExceptionInvalidValue(porttype.Value + " port child tag " + outputIteratorChannel.Current.Name + " doesn't have No attribute");
@@ -356,12 +356,12 @@ namespace Obvimex.AnalogSensorTerminal.Model.Config
 
                         try
                         {
-                            chNo = (ushort)chCh.ValueAsInt;
+                            chNo = (ushort)channelNo.ValueAsInt;
                         }
                         catch (System.Exception)
                         {
-                            logger.Error("," + porttype.Value + " port have invalid Channel No : " + chCh.Value);
-                            throw new AstExceptionInvalidRange(porttype.Value + " port have invalid Channel No : " + chCh.Value);
+                            logger.Error("," + porttype.Value + " port have invalid Channel No : " + channelNo.Value);
+                            throw new AstExceptionInvalidRange(porttype.Value + " port have invalid Channel No : " + channelNo.Value);
                         }
                     }
                 }
@@ -424,7 +424,7 @@ namespace Obvimex.AnalogSensorTerminal.Model.Config
         private void OutPutDirCheck()
         {
             // Current working directory save
-            var currentCurrentDir = Directory.GetCurrentDirectory();
+            var savedCurrentDir = Directory.GetCurrentDirectory();
             Directory.SetCurrentDirectory(this.exeDirPath);
             var logger = LogManager.GetLogger("LogUser");
 
@@ -469,7 +469,7 @@ namespace Obvimex.AnalogSensorTerminal.Model.Config
             finally
             {
                 // Restore the current working directory
-                Directory.SetCurrentDirectory(currentCurrentDir);
+                Directory.SetCurrentDirectory(savedCurrentDir);
             }
         }
 
