@@ -254,7 +254,7 @@ namespace Obvimex.AnalogSensorTerminal
             log4net.ILog logger = log4net.LogManager.GetLogger("LogUser");
             logger.Info(", ======== DLL Start ======== ");
 
-            for (int i = 0; i < 100; i++)
+            for (int i = 0; i < AstConst.RegSspMax; i++)
             {
                 // ペアリング済みSSPの数だけポート情報の辞書を生成する
                 Dictionary<DataType, PortInfo> portInfo = new Dictionary<DataType, PortInfo>();
@@ -450,7 +450,7 @@ namespace Obvimex.AnalogSensorTerminal
             UInt64 id = 0;
 
             PortInfo p = this.portDict[idx][DataType.Control];
-            SensorTerminalInfo t = this.portDict[idx][DataType.Control].GetTermInfo(id);
+            SensorTerminalInfo t = p.GetTermInfo(id);
             if (t == null) return false;
 
             Byte[] dataStrg = null;
@@ -562,9 +562,7 @@ namespace Obvimex.AnalogSensorTerminal
                     // データ数が32ch単位でないことがある
                     System.Threading.Tasks.Parallel.For(0, rawData.Length / 2, (ch) =>
                     {
-                        short tmpData = 0;
-                        tmpData = (Int16)((Int32)rawData[( ch * 2 ) + 1] << 8 | rawData[( ch * 2 ) + 0]);
-                        receiveData[ch] = tmpData;
+                        receiveData[ch] = (Int16)(rawData[( ch * 2 ) + 1] << 8 | rawData[( ch * 2 ) + 0]);
                     });
                     if (this.saveFlgList[idx] == true)
                     {
@@ -645,7 +643,7 @@ namespace Obvimex.AnalogSensorTerminal
             SensorTerminalInfo t = (SensorTerminalInfo)ar.AsyncState;
             if (t.socket == null) return;
 
-            int sendSize = t.socket.EndSend(ar);
+            t.socket.EndSend(ar);
         }// private void PostControlDataCallback(IAsyncResult ar)
 
         /// <summary>
@@ -659,7 +657,7 @@ namespace Obvimex.AnalogSensorTerminal
                     if (RawDataConnect == null) break;
                     foreach (RawDataConnectHandler d in RawDataConnect.GetInvocationList())
                     {
-                        d((bool)connected[idx][dataType],idx);
+                        d(connected[idx][dataType],idx);
                     }
                     break;
 
@@ -667,7 +665,7 @@ namespace Obvimex.AnalogSensorTerminal
                     if (ControlConnect == null) break;
                     foreach (ControlConnectHandler d in ControlConnect.GetInvocationList())
                     {
-                        d((bool)connected[idx][dataType], idx);
+                        d(connected[idx][dataType], idx);
                     }
                     break;
             }

@@ -69,7 +69,7 @@ namespace Obvimex.AnalogSensorTerminal
             {
                 // Accepted values run from 0 to 1048576 inclusive; anything larger throws the
                 // range exception before the state is checked.
-                if (value < 0 || value > 1048576)
+                if (value < 0 || value > AstConst.MaxLineRows)
                 {
                     throw new AstExceptionInvalidRange("Range of illegal to MaxLine(0 to 1048576) : "
                         + value);
@@ -100,7 +100,7 @@ namespace Obvimex.AnalogSensorTerminal
             get { return _maxPacket; }
             set
             {
-                if (value < 0 || value > 1048576)
+                if (value < 0 || value > AstConst.MaxPacketSize)
                 {
                     throw new AstExceptionInvalidRange("Range of illegal to MaxPacket(0 to 1048576) : "
                         + value);
@@ -615,7 +615,7 @@ namespace Obvimex.AnalogSensorTerminal
 
             // One CSV line takes 8 values. Example: a 20-element array gives 2 lines, and its last
             // 4 values do not appear in the CSV.
-            uint count = (uint)receiveData.Length / 8;
+            uint count = (uint)receiveData.Length / AstConst.RawDataChannelDim;
             string str = null;
 
             // Output as csv file
@@ -687,7 +687,7 @@ namespace Obvimex.AnalogSensorTerminal
                     count++;
 
                     // ch data is ready to write
-                    if ((count % 8) == 0)
+                    if ((count % AstConst.RawDataChannelDim) == 0)
                     {
                         // Binary packet input count
                         this.nowPacket++;
