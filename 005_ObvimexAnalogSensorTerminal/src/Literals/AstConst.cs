@@ -21,22 +21,22 @@ namespace Obvimex.AnalogSensorTerminal.Literals
         public const int PortMin = 0;
 
         /// <summary>
-        /// PACKET Minimum value of
+        /// Minimum value of PACKET
         /// </summary>
         public const int MinPacketSize = 0;
 
         /// <summary>
-        /// PACKET Maximum value of
+        /// Maximum value of PACKET
         /// </summary>
         public const int MaxPacketSize = 1048576;
 
         /// <summary>
-        /// lines(rows) Minimum value of
+        /// Minimum value of lines(rows)
         /// </summary>
         public const int MinLineRows = 0;
 
         /// <summary>
-        /// lines(rows) Maximum value of
+        /// Maximum value of lines(rows)
         /// </summary>
         public const int MaxLineRows = 1048576;
 
@@ -46,12 +46,12 @@ namespace Obvimex.AnalogSensorTerminal.Literals
         public const int RegSspMax = 100;
 
         /// <summary>
-        /// SSP name Minimum value of
+        /// Minimum length of SSP name
         /// </summary>
         public const int SspNameLengthMin = 1;
 
         /// <summary>
-        /// SSP name Maximum value of
+        /// Maximum length of SSP name
         /// </summary>
         public const int SspNameLengthMax = 64;
     }
