@@ -9,7 +9,7 @@ namespace SSPConnectorManagerLib
 
         internal static unsafe IntPtr AsIntPtr(void* p)
         {
-            return (System.IntPtr)p;
+            return (IntPtr)p;
         }
         internal static unsafe HWND__* IntPtrToHWND(IntPtr p)
         {
@@ -33,20 +33,18 @@ namespace SSPConnectorManagerLib
             LEVEL_FATAL = 4,
         }
 
-        public static readonly System.String MainFormProperty;
+        public static readonly string MainFormProperty;
 
-        public static System.Boolean IsLoaded
+        public static bool IsLoaded
         {
-            [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
             get
             {
                 return true;
             }
         }
 
-        public static System.Boolean IsLoaded2
+        public static bool IsLoaded2
         {
-            [return: System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)]
             get
             {
                 return true;
@@ -63,26 +61,22 @@ namespace SSPConnectorManagerLib
 			Module1.setNumInternalRawDataBuff(SSPIndex, num8Data);
 		}
 
-        public static unsafe void SetRawDataReceivedCallbackR(int num8DataAtOnce)
+        public static void SetRawDataReceivedCallbackR(int num8DataAtOnce)
         {
 			Module1.setRawDataReceivedCallback(Module1.RawDataReceivedCallback, num8DataAtOnce);
         }
 
-        public static unsafe void ControlConnect(
-            [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] System.Boolean isOn,
-            int SSPIndex)
+        public static void ControlConnect(bool isOn, int SSPIndex)
         {
             Module1.SetConnectorFlagged(Module1.SspConnector, isOn, SSPIndex);
         }
 
-        public static unsafe void RawDataConnect(
-            [System.Runtime.InteropServices.MarshalAsAttribute(System.Runtime.InteropServices.UnmanagedType.U1)] System.Boolean isOn,
-            int SSPIndex)
+        public static void RawDataConnect(bool isOn, int SSPIndex)
         {
             Module1.SetConnectorEnabled(Module1.SspConnector, isOn, SSPIndex);
         }
 
-        public static unsafe void ClearSave(int SSPIndex)
+        public static void ClearSave(int SSPIndex)
         {
             Module1.SetConnectorMode(Module1.SspConnector, SSPIndex);
         }
@@ -119,7 +113,7 @@ namespace SSPConnectorManagerLib
 			NumInternalRawDataBuff = numInternalRawDataBuff;
             NumDataAtOnce = numDataAtOnce;
             NumFilenameBuff = numFilenameBuff;
-			IsUsedSSP = numInternalRawDataBuff != 0 ? true : false;
+			IsUsedSSP = numInternalRawDataBuff != 0;
         }
     };
 }
