@@ -10,7 +10,7 @@ using static SSPConnector.Tests.TestSupport;
 
 namespace SSPConnector.Tests
 {
-    // SSPConnectorApplication.exe runs the RawDataReceive client, SSPConnectorApplication.2.exe the AnalogSensorTerminal client.
+    // SSPConnectorApplication.exe runs the RawDataReceive client, SSPConnectorApplication.LegacyClient.exe the AnalogSensorTerminal client.
     public class ApplicationTests
     {
         private static readonly string BinDir = Path.Combine(Root, "002_SSPConnectorApplication", "bin", "Debug", "net48");
@@ -19,7 +19,7 @@ namespace SSPConnector.Tests
 
         [Theory]
         [InlineData("SSPConnectorApplication.exe")]
-        [InlineData("SSPConnectorApplication.2.exe")]
+        [InlineData("SSPConnectorApplication.LegacyClient.exe")]
         public void Check_mode_exits_0_when_the_libraries_load(string exe)
         {
             Assert.Equal(0, RunApplication(exe, ""));
@@ -27,7 +27,7 @@ namespace SSPConnector.Tests
 
         [Theory]
         [InlineData("SSPConnectorApplication.exe")]
-        [InlineData("SSPConnectorApplication.2.exe")]
+        [InlineData("SSPConnectorApplication.LegacyClient.exe")]
         public void Timeout_mode_exits_1_with_nothing_to_connect_to(string exe)
         {
             Assert.Equal(1, RunApplication(exe, "1500"));
@@ -51,7 +51,7 @@ namespace SSPConnector.Tests
         [Fact]
         public void Timeout_mode_exits_0_when_a_terminal_connects_and_stays_connected()
         {
-            var application = Start("mono", "SSPConnectorApplication.2.exe x log4net.config 4000", BinDir);
+            var application = Start("mono", "SSPConnectorApplication.LegacyClient.exe x log4net.config 4000", BinDir);
             WaitForListener(50002);
             var terminal = StartStub("terminal", 50001, 50002);
             try
