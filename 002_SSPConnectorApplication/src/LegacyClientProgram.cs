@@ -17,29 +17,29 @@ namespace SSPConnectorApplication
         {
             XmlConfigurator.Configure(new FileInfo(args[1]));
             ILog logger = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-            Client instance = Client.Instance;
+            Client client = Client.Instance;
             if (args.Length == 2)
             {
-                if (instance == null || !c_SSPConnectorManagerLib.IsLoaded)
+                if (client == null || !c_SSPConnectorManagerLib.IsLoaded)
                 {
                     throw new DllNotFoundException("DLLの初期化に失敗しました");
                 }
                 Environment.ExitCode = 0;
                 return;
             }
-            int num = int.Parse(args[2]);
-            if (num >= 0)
+            int timeout = int.Parse(args[2]);
+            if (timeout >= 0)
             {
                 object lockObject = new object();
                 Environment.ExitCode = 1;
-                instance.ControlConnect += delegate (bool isOn, int SSPIndex)
+                client.ControlConnect += delegate (bool isOn, int SSPIndex)
                 {
                     lock (lockObject)
                     {
                         Environment.ExitCode = 0;
                     }
                 };
-                instance.RawDataConnect += delegate (bool isOn, int SSPIndex)
+                client.RawDataConnect += delegate (bool isOn, int SSPIndex)
                 {
                     lock (lockObject)
                     {
@@ -47,11 +47,11 @@ namespace SSPConnectorApplication
                     }
                 };
                 string directory = new FileInfo(Assembly.GetExecutingAssembly().Location).Directory.FullName;
-                instance.Start(directory + "\\" + "libSspLegacyClient.xml");
-                Thread.Sleep(int.Parse(args[2]));
+                client.Start(directory + "\\libSspLegacyClient.xml");
+                Thread.Sleep(timeout);
                 return;
             }
-            if (instance == null || !c_SSPConnectorManagerLib.IsLoaded)
+            if (client == null || !c_SSPConnectorManagerLib.IsLoaded)
             {
                 throw new DllNotFoundException("DLLの初期化に失敗しました");
             }
@@ -59,7 +59,7 @@ namespace SSPConnectorApplication
             {
                 Application.EnableVisualStyles();
                 Application.SetCompatibleTextRenderingDefault(defaultValue: false);
-                Application.Run(new FormSSP(int.Parse(args[3]), true, num == -1));
+                Application.Run(new FormSSP(int.Parse(args[3]), true, timeout == -1));
             }
             catch (Exception ex)
             {

@@ -19,8 +19,7 @@ namespace SSPConnectorApplication
                 if (client == null || !SSPConnectorManagerLib.c_SSPConnectorManagerLib.IsLoaded)
                 {
                     // SSP制御用LIBの読み込みに失敗しました
-                    DllNotFoundException e = new DllNotFoundException("DLLの初期化に失敗しました");
-                    throw e;
+                    throw new DllNotFoundException("DLLの初期化に失敗しました");
                 }
                 Environment.ExitCode = 0;
                 return;
@@ -46,7 +45,7 @@ namespace SSPConnectorApplication
                 };
                 string path = new FileInfo(System.Reflection.Assembly.GetExecutingAssembly().Location).Directory.FullName;
                 client.Start($"{path}\\libSspClient.xml");
-                System.Threading.Thread.Sleep(int.Parse(args[2]));
+                System.Threading.Thread.Sleep(timeout);
                 return;
             }
             else
@@ -54,8 +53,7 @@ namespace SSPConnectorApplication
                 if (client == null || !SSPConnectorManagerLib.c_SSPConnectorManagerLib.IsLoaded)
                 {
                     // SSP制御用LIBの読み込みに失敗しました
-                    DllNotFoundException e = new DllNotFoundException("DLLの初期化に失敗しました");
-                    throw e;
+                    throw new DllNotFoundException("DLLの初期化に失敗しました");
                 }
                 try
                 {
