@@ -53,22 +53,22 @@ namespace Obvimex.RawDataReceiveClient
                     contentPost.Headers.ContentType = new MediaTypeHeaderValue(@"application/json");
                     httpclient.DefaultRequestHeaders.Accept.Clear();
                     httpclient.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue(@"application/json"));
-                    httpclient.DefaultRequestHeaders.Add("x-ssp-api-key", apiKey);
+                    httpclient.DefaultRequestHeaders.Add(WebAPIConst.HeaderParamAPIKey, apiKey);
 
-                    HttpResponseMessage responce = await httpclient.PostAsync(connectURI, contentPost).ConfigureAwait(false);
-                    String responceString = await responce.Content.ReadAsStringAsync().ConfigureAwait(false);
+                    HttpResponseMessage response = await httpclient.PostAsync(connectURI, contentPost).ConfigureAwait(false);
+                    String responseString = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
-                    if (responce.StatusCode == HttpStatusCode.Accepted)
+                    if (response.StatusCode == HttpStatusCode.Accepted)
                     {
                         return true;
                     }
 
-                    ErrorResponce errorResponce = new ErrorResponce();
-                    using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(responceString)))
+                    ErrorResponce errorResponse = new ErrorResponce();
+                    using (MemoryStream ms = new MemoryStream(Encoding.UTF8.GetBytes(responseString)))
                     {
                         DataContractJsonSerializer serializer = new DataContractJsonSerializer(typeof(ErrorResponce));
                         ms.Position = 0;
-                        errorResponce = (ErrorResponce)serializer.ReadObject(ms);
+                        errorResponse = (ErrorResponce)serializer.ReadObject(ms);
                     }
 
                     return false;

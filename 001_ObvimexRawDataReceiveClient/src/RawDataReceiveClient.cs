@@ -21,7 +21,7 @@ namespace Obvimex.RawDataReceiveClient
 
         private const int receiveChunkSize = 16380; // 16k(16380 bytes)
 
-        private const string ConnectingStrigs = "ws://{0}:{1}/";
+        private const string ConnectingString = "ws://{0}:{1}/";
 
         //config要素
         private ConfigElement config;
@@ -69,7 +69,7 @@ namespace Obvimex.RawDataReceiveClient
                 return;
             }
 
-            string uri = string.Format(ConnectingStrigs, config.IPAddress, config.PortNo);
+            string uri = string.Format(ConnectingString, config.IPAddress, config.PortNo);
 
             cancellationTokenSource = new CancellationTokenSource();
             ConnectWebSocket(uri, cancellationTokenSource.Token).ContinueWith(task);
@@ -103,9 +103,9 @@ namespace Obvimex.RawDataReceiveClient
                         while (socket.State == WebSocketState.Open)
                         {
 	                        var bytesReceived = new ArraySegment<byte>(new byte[receiveChunkSize]);
-                            WebSocketReceiveResult recieveResult = await socket.ReceiveAsync(bytesReceived, cancelToken).ConfigureAwait(false);
+                            WebSocketReceiveResult receiveResult = await socket.ReceiveAsync(bytesReceived, cancelToken).ConfigureAwait(false);
 
-                            if (recieveResult.MessageType == WebSocketMessageType.Close)
+                            if (receiveResult.MessageType == WebSocketMessageType.Close)
                             {
                                 //クロージングハンドシェイクのClose要求を受けたので、WebSocketExceptionで呼び出し側に処理を持ってもらう
                                 await socket.CloseOutputAsync(WebSocketCloseStatus.NormalClosure, "client requested", cancelToken).ConfigureAwait(false);
@@ -113,12 +113,12 @@ namespace Obvimex.RawDataReceiveClient
                                 throw new WebSocketException("WebSocket Output Closed");
                             }
 
-                            Array.Resize(ref stockBinary, stockBinary.Length + recieveResult.Count);
-                            Array.Copy(bytesReceived.Array, 0, stockBinary, writeLength, recieveResult.Count);
+                            Array.Resize(ref stockBinary, stockBinary.Length + receiveResult.Count);
+                            Array.Copy(bytesReceived.Array, 0, stockBinary, writeLength, receiveResult.Count);
 
-                            if (!recieveResult.EndOfMessage)
+                            if (!receiveResult.EndOfMessage)
                             {
-                                writeLength += recieveResult.Count;
+                                writeLength += receiveResult.Count;
                             }
                             else
                             {
