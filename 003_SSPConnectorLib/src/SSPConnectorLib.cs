@@ -47,7 +47,7 @@ namespace SSPConnectorManagerLib
         {
             get
             {
-                return true;
+                return IsLoaded;
             }
         }
 
