@@ -61,10 +61,7 @@ namespace SSPConnector.Tests
             }
             finally
             {
-                if (!terminal.HasExited)
-                {
-                    terminal.Kill();
-                }
+                StopStub(terminal);
             }
         }
 
@@ -100,10 +97,7 @@ namespace SSPConnector.Tests
             }
             finally
             {
-                if (!terminal.HasExited)
-                {
-                    terminal.Kill();
-                }
+                StopStub(terminal);
             }
             Assert.False(Client.Instance.CaptureControl(true, 0));
         }

@@ -75,6 +75,18 @@ namespace SSPConnector.Tests
             return Start("dotnet", $"\"{dll}\" {mode} {string.Join(" ", ports)} {(mode == "server" ? "key " : "")}\"{csv}\"", Root);
         }
 
+        // A terminal stand-in also ends by itself once the client closes its connection, so it may be gone by the time Kill runs.
+        public static void StopStub(Process stub)
+        {
+            try
+            {
+                stub.Kill();
+            }
+            catch (InvalidOperationException)
+            {
+            }
+        }
+
         // A server stand-in is ready once its port takes connections.
         public static void WaitForListener(int port)
         {
