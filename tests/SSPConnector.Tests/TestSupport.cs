@@ -75,14 +75,14 @@ namespace SSPConnector.Tests
             return Start("dotnet", $"\"{dll}\" {mode} {string.Join(" ", ports)} {(mode == "server" ? "key " : "")}\"{csv}\"", Root);
         }
 
-        // A terminal stand-in also ends by itself once the client closes its connection, so it may be gone by the time Kill runs.
+        // A terminal stand-in also ends by itself once the client closes its connection, so it may be gone by the time Kill runs; Kill then throws one of two exceptions under Mono.
         public static void StopStub(Process stub)
         {
             try
             {
                 stub.Kill();
             }
-            catch (InvalidOperationException)
+            catch (Exception e) when (e is InvalidOperationException || e is System.ComponentModel.Win32Exception)
             {
             }
         }
